@@ -20,12 +20,6 @@ namespace Torritix.TechHub.Client.Analytics;
 /// <summary>
 /// SDK For Client (TechHub) side application for DTP to interact using Analytics
 /// </summary>
-[Obsolete("Please use the IAnalyticsClientSdk interface instead of the AnalyticsClientSdk class", false)]
-[DependencyKnownTypes(typeof(IClientRequestHandler))]
-[DtpPlugin("{30adf183-867b-4b30-8f61-691678321076}", "DTP Analytic Client SDK",
-  "DTP Analytics Software Development Kit")]
-[DtpPublisher]
-[PluginRequires(Id = "{e42712de-b325-4513-961f-46d454d00e43}", Version = "2.2.1.7452", AllowDynamicResolving = true)]
 public sealed partial class AnalyticsClientSdk :
   BaseClientSdk<IClientRequestHandler>, IAnalyticsClientSdk
 {
@@ -42,7 +36,7 @@ public sealed partial class AnalyticsClientSdk :
   /// <param name="toTime">Time to collect metrics before</param>
   /// <param name="ct">Cancellation token</param>
   /// <returns>Asynchronous enumerable for returning retrieved datatypes</returns>
-  public IAsyncEnumerable<IAnalysisDatatypeItem> RetrieveClientAnalysisDataAsync<T>
+  public IAsyncEnumerable<StampedAnalysisDatatypeItem> RetrieveClientAnalysisDataAsync<T>
   (
     DatatypeId id, ItemId itemId,
     DateTimeOffset fromTime,
@@ -69,7 +63,7 @@ public sealed partial class AnalyticsClientSdk :
   /// <param name="analysisDate">Date of the analysis day</param>
   /// <param name="ct">Cancellation token</param>
   /// <returns>Asynchronous enumerable for returning retrieved datatypes</returns>
-  public IAsyncEnumerable<IAnalysisDatatypeItem> RetrieveDailyClientAnalysisDataAsync<T>
+  public IAsyncEnumerable<StampedAnalysisDatatypeItem> RetrieveDailyClientAnalysisDataAsync<T>
   (
     DatatypeId id, ItemId itemId,
     DateTimeOffset analysisDate,
@@ -98,7 +92,7 @@ public sealed partial class AnalyticsClientSdk :
   /// <param name="toTime">Time to collect metrics before</param>
   /// <param name="ct">Cancellation token</param>
   /// <returns>Asynchronous enumerable for returning retrieved datatypes</returns>
-  public IAsyncEnumerable<IAnalysisDatatypeItem> RetrieveAnalysisDataAsync<T>
+  public IAsyncEnumerable<StampedAnalysisDatatypeItem> RetrieveAnalysisDataAsync<T>
   (
     DatatypeId id, ItemId itemId,
     DateTimeOffset fromTime,
@@ -125,7 +119,7 @@ public sealed partial class AnalyticsClientSdk :
   /// <param name="analysisDate">Date of the analysis day</param>
   /// <param name="ct">Cancellation token</param>
   /// <returns>Asynchronous enumerable for returning retrieved datatypes</returns>
-  public IAsyncEnumerable<IAnalysisDatatypeItem> RetrieveDailyAnalysisDataAsync<T>
+  public IAsyncEnumerable<StampedAnalysisDatatypeItem> RetrieveDailyAnalysisDataAsync<T>
   (
     DatatypeId id, ItemId itemId,
     DateTimeOffset analysisDate,
@@ -276,7 +270,7 @@ public sealed partial class AnalyticsClientSdk :
   /// <returns>Enumerable of Analyses</returns>
   private async IAsyncEnumerable<T> AnalysisRetrievalHelperAsync<TBase, TParam, T>(Func<CancellationToken, IAsyncEnumerable<TBase>> getEnumerable, Func<TBase, T> buildFunc, [EnumeratorCancellation] CancellationToken ct)
   where TParam : IDatatypelessMetadata
-  where T : StampedDatatypeItem<TParam>
+  where T : StampedDatatypeItem
   {
     // Calling getEnumerable only builds the request stream; nothing reaches the request handler
     // until this loop pulls its first item. Every public retrieval method returns this iterator
@@ -297,37 +291,6 @@ public sealed partial class AnalyticsClientSdk :
       // method, not with a type taken from the record, so the caller's type argument decides the
       // stamp even when the datatype id refers to another type.
       yield return buildFunc(item);
-    }
-  }
-
-  /// <summary>
-  /// Helper function for retrieving the alerts
-  /// </summary>
-  /// <param name="getEnumerable">Function used to get the enumerable of alerts paired with their parameters</param>
-  /// <param name="buildFunc">Function used to build the data from the Alert datatype and its parameters</param>
-  /// <param name="ct">Cancellation token used to cancel the Alert retrieval</param>
-  /// <typeparam name="T">Type of the specific item Alert datatype to return</typeparam>
-  /// <returns>Enumerable of Alerts</returns>
-  private async IAsyncEnumerable<T> AlertRetrievalHelperAsync<TBase, TParam, T>(Func<CancellationToken, IAsyncEnumerable<(TBase, TParam)>> getEnumerable, Func<TBase, TParam, T> buildFunc, [EnumeratorCancellation] CancellationToken ct)
-  where TParam : IAlertParameters
-  where T : StampedAlertDatatypeItem<TParam>
-  {
-    // Each element is a pair of the alert record and its parameters. The alert retrieval methods
-    // already turned the parameter text into TParam inside a Select on the handler stream. That
-    // conversion therefore happens as the pair is produced, before the cancellation check, so a
-    // conversion failure surfaces from this await and ends the enumeration. The records that came
-    // before it are not affected.
-    await foreach (var item in getEnumerable.Invoke(ct))
-    {
-      // As in the analysis helper, the check comes before the build, so after cancellation the
-      // pair already fetched is discarded. The parameter conversion for that pair has already run
-      // by this point, so cancelling does not save that cost.
-      ct.ThrowIfCancellationRequested();
-
-      // The record and its parameters are passed on as one pair, so they stay matched in order.
-      // The stamped item takes its parameter type from TParam and its metadata type from the T of
-      // the public method, and nothing here checks these against the record's own datatype.
-      yield return buildFunc(item.Item1, item.Item2);
     }
   }
 

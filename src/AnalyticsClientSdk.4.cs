@@ -81,7 +81,7 @@ public sealed partial class AnalyticsClientSdk : BaseClientSdk<IClientRequestHan
             GetAlertsAsync,
             (data, parms) =>
             {
-                return new StampedAlertDatatypeItem(data, parms);
+                return new StampedAlertDatatypeItem(data, parms, datatypeType);
             },
             ct))
         {
@@ -98,11 +98,11 @@ public sealed partial class AnalyticsClientSdk : BaseClientSdk<IClientRequestHan
             // A null response yields an empty stream instead of throwing.
             if (alertResp != null)
             {
-                // Each alert's Parameters JSON is deserialized to the parameter interface; alerts
+                // Each alert's Parameters JSON is deserialized to the datatype's parameters class; alerts
                 // whose parameters come back null are dropped rather than yielded, so the stream
                 // may hold fewer items than the response.
                 foreach (var alert in alertResp.Alerts
-                    .Select(x => (alert: x, param: JsonConvert.DeserializeObject<Metadata.Interfaces.IAlertParameters>(x.Parameters)))
+                    .Select(x => (alert: x, param: ConvertStringToParams(((IMetadataProvider<Metadata.Interfaces.IAlertDatatypeMetadata>)Activator.CreateInstance(datatypeType)!).Metadata.AlertParametersType, x.Parameters)))
                     .Where(x => x.param != null))
                 {
                     yield return alert;
@@ -176,7 +176,7 @@ public sealed partial class AnalyticsClientSdk : BaseClientSdk<IClientRequestHan
             GetAnalysisAsync,
             (data) =>
             {
-                return new StampedAnalysisDatatypeItem(data);
+                return new StampedAnalysisDatatypeItem(data, datatypeType);
             },
             ct))
         {

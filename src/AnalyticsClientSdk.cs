@@ -80,38 +80,6 @@ namespace Torritix.TechHub.Client.Analytics
         }
 
         /// <summary>
-        /// Runs custom analysis on <paramref name="itemId"/> from <paramref name="fromTime"/> to
-        /// <paramref name="toTime"/>.  Returns a stream of <paramref name="type"/> updates.
-        /// </summary>
-        /// <param name="type">The analysis datatype to run.</param>
-        /// <param name="itemId">The item ID to analyze.</param>
-        /// <param name="fromTime">The starting time to analyze from.</param>
-        /// <param name="toTime">The ending time to analyze to.</param>
-        /// <param name="ct">A cancellation token.</param>
-        /// <returns>A stream of updates.</returns>
-        /// <exception cref="ArgumentException">
-        /// Thrown if <paramref name="itemId"/>'s type does not match <paramref name="type"/>, or
-        /// if <paramref name="fromTime"/> > <paramref name="toTime"/>.
-        /// </exception>
-        /// <exception cref="KeyNotFoundException">Thrown if <paramref name="type"/> does not revolve
-        /// around <paramref name="itemId"/>'s datatype ID.</exception>
-        public async IAsyncEnumerable<StampedAnalysisDatatypeItem> RunCustomAnalysisAsync(Type type, ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime, [EnumeratorCancellation] CancellationToken ct)
-        {
-            // Iterator methods run nothing until the caller first calls MoveNextAsync, so the
-            // readiness wait and the backend request both happen on first enumeration, not when
-            // this method is called. Cancelling ct before then stops the wait itself.
-            await EnsureReadinessAsync(ct);
-
-            await foreach (IAnalysisDatatypeItem item in RequestHandler.RunCustomAnalysisAsync(type, itemId, fromTime, toTime, ct))
-            {
-                // The stamp keeps the requested Type alongside the raw item so the generic
-                // overloads can later narrow it with AsTypeSafe.
-                yield return new StampedAnalysisDatatypeItem(item, type);
-            }
-
-            yield break;
-        }
-        /// <summary>
         /// Runs daily analysis on <paramref name="itemId"/> on <paramref name="analysisDate"/>.
         /// Returns a stream of <typeparamref name="T"/> updates.
         /// </summary>
@@ -278,7 +246,7 @@ namespace Torritix.TechHub.Client.Analytics
 
             await foreach (IAlertDatatypeItem item in RequestHandler.RunDefaultAlertAsync(type, itemId, fromTime, toTime, ct))
             {
-                yield return new StampedAlertDatatypeItem(item, type);
+                yield return new StampedAlertDatatypeItem(item, ((IMetadataProvider<IAlertDatatypeMetadata>)Activator.CreateInstance(type)!).Metadata.DefaultAlertParameters, type);
             }
 
             yield break;
@@ -345,7 +313,7 @@ namespace Torritix.TechHub.Client.Analytics
 
             await foreach (IAlertDatatypeItem item in RequestHandler.RunCustomAlertAsync(type, itemId, fromTime, toTime, parameter, ct))
             {
-                yield return new StampedAlertDatatypeItem(item, type);
+                yield return new StampedAlertDatatypeItem(item, parameter, type);
             }
 
             yield break;
@@ -403,71 +371,12 @@ namespace Torritix.TechHub.Client.Analytics
 
             await foreach (IAlertDatatypeItem item in RequestHandler.RunDefaultDailyAlertAsync(type, itemId, alertDate, ct))
             {
-                yield return new StampedAlertDatatypeItem(item, type);
+                yield return new StampedAlertDatatypeItem(item, ((IMetadataProvider<IAlertDatatypeMetadata>)Activator.CreateInstance(type)!).Metadata.DefaultAlertParameters, type);
             }
 
             yield break;
         }
 
-        /// <summary>
-        /// Runs a custom alert on the specified day and time on <paramref name="itemId"/> with the specified parameters.
-        /// Returns a stream of <typeparamref name="TParam"/> parameters and <typeparamref name="T"/>
-        /// results.
-        /// </summary>
-        /// <typeparam name="T">The alert datatype to run.</typeparam>
-        /// <typeparam name="TParam">The alert parameters type.</typeparam>
-        /// <param name="itemId">The item ID to analyze.</param>
-        /// <param name="ct">A cancellation token.</param>
-        /// <returns>A stream of parameters and results.</returns>
-        /// <exception cref="ArgumentException">
-        /// Thrown if <paramref name="itemId"/>'s type does not match <typeparamref name="T"/>, or
-        /// if <typeparamref name="T"/> is not daily alert, or if <typeparamref name="TParam"/>
-        /// does not match <typeparamref name="T"/>'s expected parameter type.
-        /// </exception>
-        /// <exception cref="KeyNotFoundException">Thrown if <typeparamref name="T"/> does not revolve
-        /// around <paramref name="itemId"/>'s type.</exception>
-        public async IAsyncEnumerable<StampedAlertDatatypeItem<T, TParam>> RunCustomDailyAlertAsync<T, TParam>(ItemId itemId, DateOnly alertDate, TParam parameter,
-            [EnumeratorCancellation] CancellationToken ct)
-            where T : class, IMetadataProvider<AlertDatatypeMetadata>, IMessage<T>, new()
-            where TParam : IAlertParameters
-        {
-            await foreach (StampedAlertDatatypeItem item in RunCustomDailyAlertAsync(typeof(T), itemId, alertDate, parameter, ct))
-            {
-                yield return item.AsTypeSafe<T, TParam>();
-            }
-
-            yield break;
-        }
-
-
-        /// <summary>
-        /// Runs a custom alert on the specified day and time on <paramref name="itemId"/>.  Returns
-        /// a stream of parameters and custom results.
-        /// </summary>
-        /// <param name="type">The alert datatype to run.</param>
-        /// <param name="itemId">The item ID to analyze.</param>
-        /// <param name="ct">A cancellation token.</param>
-        /// <returns>A stream of parameters and results.</returns>
-        /// <exception cref="ArgumentException">
-        /// Thrown if <paramref name="itemId"/>'s type does not match <paramref name="type"/>, or
-        /// if <paramref name="type"/> is not an alert datatype, or if <paramref name="type"/>
-        /// is not a daily alert datatype, or if the type of <paramref name="parameter"/>
-        /// does not match <paramref name="type"/>'s expected parameter type.
-        /// </exception>
-        /// <exception cref="KeyNotFoundException">Thrown if <paramref name="type"/> does not revolve
-        /// around <paramref name="itemId"/>'s datatype ID.</exception>
-        public async IAsyncEnumerable<StampedAlertDatatypeItem> RunCustomDailyAlertAsync(Type type, ItemId itemId, DateOnly alertDate, IAlertParameters parameter,
-            [EnumeratorCancellation] CancellationToken ct)
-        {
-            await EnsureReadinessAsync(ct);
-
-            await foreach (IAlertDatatypeItem item in RequestHandler.RunCustomDailyAlertAsync(type, itemId, alertDate, parameter, ct))
-            {
-                yield return new StampedAlertDatatypeItem(item, type);
-            }
-
-            yield break;
-        }
         #endregion
 
         #region register alert
@@ -651,6 +560,37 @@ namespace Torritix.TechHub.Client.Analytics
             yield break;
         }
         #endregion
+
+        /// <summary>
+        /// Reads the live custom alert requests of this client for <typeparamref name="T"/> and
+        /// <paramref name="itemId"/> from the backend, with their parameters as <typeparamref name="TParam"/>.
+        /// </summary>
+        private async Task<(CustomAlertRequestId RequestId, TParam Parameters, DateTimeOffset RequestTime, TimeSpan Duration)[]>
+            RetrieveCustomAlertRequestsAsync<T, TParam>(ItemId itemId, CancellationToken ct)
+            where T : class, IMetadataProvider<AlertDatatypeMetadata>, IMessage<T>, new()
+            where TParam : IAlertParameters
+        {
+            await EnsureReadinessAsync(ct);
+
+            (DatatypeId id, _) = GetIdAndParser<T>();
+            var requests = await RequestHandler.RetrieveCustomAlertRequestsAsync(ClientAppId, id, itemId, ct);
+            return requests.Select(r => (r.RequestId, ConvertStringToParams<TParam>(r.Parameters)!, r.RequestTime, r.Duration)).ToArray();
+        }
+
+        /// <summary>
+        /// Reads the live custom alert requests of this client for <paramref name="datatypeType"/> and
+        /// <paramref name="itemId"/> from the backend, with their parameters as the datatype's parameters class.
+        /// </summary>
+        private async Task<(CustomAlertRequestId RequestId, IAlertParameters Parameters, DateTimeOffset RequestTime, TimeSpan Duration)[]>
+            RetrieveCustomAlertRequestsAsync(Type datatypeType, ItemId itemId, CancellationToken ct)
+        {
+            await EnsureReadinessAsync(ct);
+
+            (DatatypeId id, _) = GetIdAndParser(datatypeType);
+            Type parametersType = ((IMetadataProvider<IAlertDatatypeMetadata>)Activator.CreateInstance(datatypeType)!).Metadata.AlertParametersType;
+            var requests = await RequestHandler.RetrieveCustomAlertRequestsAsync(ClientAppId, id, itemId, ct);
+            return requests.Select(r => (r.RequestId, ConvertStringToParams(parametersType, r.Parameters)!, r.RequestTime, r.Duration)).ToArray();
+        }
 
         /// <summary>
         /// Converts the given string into <typeparamref name="TParam"/>.  This is useful when

@@ -142,6 +142,25 @@ public record StampedAlertDatatypeItem : StampedDatatypeItem
     }
 
     /// <summary>
+    /// Converts an <see cref="IAlertDatatypeItem"/> to a <see cref="StampedAlertDatatypeItem"/> of the type that the
+    /// item's own datatype id maps to.
+    /// </summary>
+    /// <param name="item">The <see cref="IAlertDatatypeItem"/>.</param>
+    /// <param name="parameters">The <see cref="IAlertParameters"/>.</param>
+    public static StampedAlertDatatypeItem Create(IAlertDatatypeItem item, IAlertParameters parameters)
+        => new(item, parameters, DatatypeIdMapper.DatatypeToType(item.DatatypeId!));
+
+    /// <summary>
+    /// Narrows this item to the typed record. Value must be a <typeparamref name="T"/> and Parameters a
+    /// <typeparamref name="TParam"/>, or the casts throw.
+    /// </summary>
+    public StampedAlertDatatypeItem<T, TParam> AsTypeSafe<T, TParam>()
+        where T : class, IMessage<T>, new()
+        where TParam : IAlertParameters
+        => new(this.Timestamp, this.ItemId, (T)this.Value, this.CollectionDetails, this.AnalysisDetails, this.AlertId, this.AlertType,
+               this.FromTime, this.ToTime, this.InputQuality, this.AlertScore, this.PluginId, this.PluginVersion, (TParam)this.Parameters);
+
+    /// <summary>
     /// Converts a <see cref="StampedAlertDatatypeItem"/> to an <see cref="IAlertDatatypeItem"/>.
     /// </summary>
     /// <returns>An <see cref="IAlertDatatypeItem"/>.</returns>

@@ -42,6 +42,11 @@ public record StampedAlertDatatypeItem<T, TParam>(
     }
 
     /// <summary>
+    ///     Converts an <see cref="IAlertDatatypeItem"/>; the <paramref name="parameters"/> must be a <typeparamref name="TParam"/>
+    /// </summary>
+    public static StampedAlertDatatypeItem<T, TParam> Create(IAlertDatatypeItem item, IAlertParameters parameters) => new(item, (TParam)parameters);
+
+    /// <summary>
     ///     Gets a De-Stamped version of this class so that it can be persisted
     /// </summary>
     public IAlertDatatypeItem ToAlertDatatypeItem() => new AlertDatatypeItem

@@ -48,6 +48,17 @@ namespace Torritix.TechHub.Client.Analytics
 		{ }
 
 		/// <summary>
+		/// Stamps <paramref name="item"/> with the type that the item's own datatype id maps to.
+		/// </summary>
+		public static StampedAnalysisDatatypeItem Create(IAnalysisDatatypeItem item) => new(item, DatatypeIdMapper.DatatypeToType(item.DatatypeId!));
+
+		/// <summary>
+		/// Narrows this item to the typed record. Value must be a <typeparamref name="T"/>, or the cast throws.
+		/// </summary>
+		public StampedAnalysisDatatypeItem<T> AsTypeSafe<T>() where T : class, IMessage<T>, new() => new(Timestamp, ItemId, (T)Value,
+			CollectionDetails, AnalysisId, AnalysisType, FromTime, ToTime, InputQuality, AnalysisScore, PluginId, PluginVersion);
+
+		/// <summary>
 		/// This reverses the constructor, turning types back into datatype ids and Value back into
 		/// bytes.
 		/// </summary>
@@ -72,5 +83,33 @@ namespace Torritix.TechHub.Client.Analytics
 				ToTime = this.ToTime
 			};
 		}
+	}
+
+	/// <summary>
+	/// A datatype of type <typeparamref name="T"/> associated with a particular analysis
+	/// </summary>
+	public record StampedAnalysisDatatypeItem<T>
+		(DateTimeOffset Timestamp, ItemId ItemId, T Value, IDictionary<Type, CollectionInfo> CollectionDetails,
+		AnalysisId AnalysisId, AnalysisType AnalysisType, DateTimeOffset FromTime, DateTimeOffset ToTime,
+		double InputQuality, Double? AnalysisScore, Guid PluginId, Version PluginVersion) : StampedDatatypeItem<T>
+		(Timestamp, ItemId, Value, PluginId, PluginVersion)
+		where T : class, IMessage<T>, new()
+	{
+		/// <summary>
+		/// The blob is deserialized as T, and each collection entry's datatype id is mapped to its
+		/// type, as in the untyped record.
+		/// </summary>
+		public StampedAnalysisDatatypeItem(IAnalysisDatatypeItem item) : this(item.Timestamp, item.ItemId,
+				item.Deserialize<T>(),
+				item.CollectionDetails.ToDictionary((kvp) => DatatypeIdMapper.DatatypeToType(kvp.Item1), (kvp) => kvp.Item2),
+				item.AnalysisId, item.AnalysisType, item.FromTime, item.ToTime, item.InputQuality, item.AnalysisScore,
+				item.PluginId, item.PluginVersion)
+		{ }
+
+		/// <summary>
+		/// Stamps <paramref name="item"/> as <typeparamref name="TDatatype"/>.
+		/// </summary>
+		public static StampedAnalysisDatatypeItem<TDatatype> Create<TDatatype>(IAnalysisDatatypeItem item)
+			where TDatatype : class, IMessage<TDatatype>, new() => new(item);
 	}
 }
