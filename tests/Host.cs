@@ -31,11 +31,12 @@ internal sealed class Host
     public static readonly DateTimeOffset Midnight = new(Day.ToDateTime(TimeOnly.MinValue, DateTimeKind.Local));
 
     /// <param name="ready">Whether the host is ready from the start.</param>
-    /// <param name="handler">The request handler the agent hands on, the service when null.</param>
-    public Host(bool ready = true, IClientRequestHandler? handler = null)
+    /// <param name="wrap">Wraps each dependency before the agent hands it on.</param>
+    public Host(bool ready = true, Func<object, object>? wrap = null)
     {
+        wrap ??= dependency => dependency;
         Service.Register(typeof(MeterReading), typeof(ConsumptionAnalysis), typeof(ConsumptionAlert));
-        Agent = new Agent(Me, handler ?? Service, Service.StoreFor(Me), new ApiClient(Service, Me));
+        Agent = new Agent(Me, wrap(Service), wrap(Service.StoreFor(Me)), wrap(new ApiClient(Service, Me)));
         Plugin = new AnalyticsClientSdk(Agent);
         if (ready)
         {
