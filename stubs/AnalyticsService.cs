@@ -313,11 +313,11 @@ public sealed class AnalyticsService : IClientRequestHandler
     public IAsyncEnumerable<IAlertDatatypeMetadata> GetAlertMetadataByCommodityAsync(CommodityType commodityType, CancellationToken ct)
         => MetadataOf<IAlertDatatypeMetadata>(commodityType, ct);
 
-    private IAsyncEnumerable<T> MetadataOf<T>(CommodityType? commodityType, CancellationToken ct)
+    private IAsyncEnumerable<T> MetadataOf<T>(CommodityType? commodityType, CancellationToken ct) where T : IDatatypeMetadata
     {
         lock (_gate)
         {
-            return Stream(_metadata.Values.OfType<T>().Where(m => commodityType is null || ((IDatatypeMetadata)m!).Commodity == commodityType).ToList(), ct);
+            return Stream(_metadata.Values.OfType<T>().Where(m => commodityType is null || m.Commodity == commodityType).ToList(), ct);
         }
     }
 

@@ -60,47 +60,63 @@ public interface IDatatypeStore
     /// <summary>Calls <paramref name="onItem"/> with each item published from now on for the datatype and item.</summary>
     Task<IDisposable> SubscribeAsync(DatatypeId datatypeId, ItemId itemId, Action<IDatatypeItem> onItem, CancellationToken ct);
 
+    /// <summary>This client's analysis items of <typeparamref name="T"/> in the window.</summary>
     IAsyncEnumerable<IAnalysisDatatypeItem> GetDatatypesBetweenPointsAsync<T>(ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime, CancellationToken ct)
         where T : class, IMessage<T>, new();
 
+    /// <summary>This client's analysis items of <paramref name="datatypeType"/> in the window.</summary>
     IAsyncEnumerable<IAnalysisDatatypeItem> GetDatatypesBetweenPointsAsync(ItemId itemId, Type datatypeType, DateTimeOffset fromTime, DateTimeOffset toTime, CancellationToken ct);
 
+    /// <summary>Every client's analysis items of <typeparamref name="T"/> in the window.</summary>
     IAsyncEnumerable<IAnalysisDatatypeItem> GetDatatypesBetweenPointsAsCustomUserAsync<T>(ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime, CancellationToken ct)
         where T : class, IMessage<T>, new();
 
+    /// <summary>Every client's analysis items of <paramref name="datatypeType"/> in the window.</summary>
     IAsyncEnumerable<IAnalysisDatatypeItem> GetDatatypesBetweenPointsAsCustomUserAsync(ItemId itemId, Type datatypeType, DateTimeOffset fromTime, DateTimeOffset toTime, CancellationToken ct);
 
+    /// <summary>This client's analysis items of <typeparamref name="T"/> on the local day of <paramref name="day"/>.</summary>
     IAsyncEnumerable<IAnalysisDatatypeItem> GetDailyDatatypesByTimeAsync<T>(ItemId itemId, DateTimeOffset day, CancellationToken ct)
         where T : class, IMessage<T>, new();
 
+    /// <summary>This client's analysis items of <paramref name="datatypeType"/> on the local day of <paramref name="day"/>.</summary>
     IAsyncEnumerable<IAnalysisDatatypeItem> GetDailyDatatypesByTimeAsync(Type datatypeType, ItemId itemId, DateTimeOffset day, CancellationToken ct);
 
+    /// <summary>Every client's analysis items of <typeparamref name="T"/> on the local day of <paramref name="day"/>.</summary>
     IAsyncEnumerable<IAnalysisDatatypeItem> GetDailyDatatypesByTimeAsCustomUserAsync<T>(ItemId itemId, DateTimeOffset day, CancellationToken ct)
         where T : class, IMessage<T>, new();
 
+    /// <summary>Every client's analysis items of <paramref name="datatypeType"/> on the local day of <paramref name="day"/>.</summary>
     IAsyncEnumerable<IAnalysisDatatypeItem> GetDailyDatatypesByTimeAsCustomUserAsync(Type datatypeType, ItemId itemId, DateTimeOffset day, CancellationToken ct);
 
+    /// <summary>This client's alerts of <typeparamref name="T"/> in the window, with their parameters as <typeparamref name="TParam"/>.</summary>
     IAsyncEnumerable<(IAlertDatatypeItem?, IAlertParameters?)> GetParsedAlertsBetweenPointsAsync<T, TParam>(ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime, CancellationToken ct)
         where T : class, IMessage<T>, new() where TParam : IAlertParameters;
 
+    /// <summary>This client's alerts of <paramref name="datatypeType"/> in the window, with their parameters.</summary>
     IAsyncEnumerable<(IAlertDatatypeItem?, IAlertParameters?)> GetParsedAlertsBetweenPointsAsync(ItemId itemId, Type datatypeType, DateTimeOffset fromTime, DateTimeOffset toTime, CancellationToken ct);
 
+    /// <summary>Alerts of <typeparamref name="T"/> in the window, with their parameters as <typeparamref name="TParam"/>.</summary>
     /// <param name="clientAppId">Whose alerts to read; null reads every client's.</param>
     IAsyncEnumerable<(IAlertDatatypeItem?, IAlertParameters?)> GetParsedAlertsBetweenPointsAsCustomUserAsync<T, TParam>(ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime, ClientAppId? clientAppId, CancellationToken ct)
         where T : class, IMessage<T>, new() where TParam : IAlertParameters;
 
+    /// <summary>Alerts of <paramref name="datatypeType"/> in the window, with their parameters.</summary>
     /// <param name="clientAppId">Whose alerts to read; null reads every client's.</param>
     IAsyncEnumerable<(IAlertDatatypeItem?, IAlertParameters?)> GetParsedAlertsBetweenPointsAsCustomUserAsync(ItemId itemId, Type datatypeType, DateTimeOffset fromTime, DateTimeOffset toTime, ClientAppId? clientAppId, CancellationToken ct);
 
+    /// <summary>This client's alerts of <typeparamref name="T"/> on the local day of <paramref name="day"/>, with their parameters as <typeparamref name="TParam"/>.</summary>
     IAsyncEnumerable<(IAlertDatatypeItem?, IAlertParameters?)> GetDailyParsedAlertsAsync<T, TParam>(ItemId itemId, DateTimeOffset day, CancellationToken ct)
         where T : class, IMessage<T>, new() where TParam : IAlertParameters;
 
+    /// <summary>This client's alerts of <paramref name="datatypeType"/> on the local day of <paramref name="day"/>, with their parameters.</summary>
     IAsyncEnumerable<(IAlertDatatypeItem?, IAlertParameters?)> GetDailyParsedAlertsAsync(Type datatypeType, ItemId itemId, DateTimeOffset day, CancellationToken ct);
 
+    /// <summary>Alerts of <typeparamref name="T"/> on the local day of <paramref name="day"/>, with their parameters as <typeparamref name="TParam"/>.</summary>
     /// <param name="clientAppId">Whose alerts to read; null reads every client's.</param>
     IAsyncEnumerable<(IAlertDatatypeItem?, IAlertParameters?)> GetDailyParsedAlertsAsCustomUserAsync<T, TParam>(ItemId itemId, DateTimeOffset day, ClientAppId? clientAppId, CancellationToken ct)
         where T : class, IMessage<T>, new() where TParam : IAlertParameters;
 
+    /// <summary>Alerts of <paramref name="datatypeType"/> on the local day of <paramref name="day"/>, with their parameters.</summary>
     /// <param name="clientAppId">Whose alerts to read; null reads every client's.</param>
     IAsyncEnumerable<(IAlertDatatypeItem?, IAlertParameters?)> GetDailyParsedAlertsAsCustomUserAsync(Type datatypeType, ItemId itemId, DateTimeOffset day, ClientAppId? clientAppId, CancellationToken ct);
 }

@@ -14,11 +14,14 @@ namespace Torritix.TechHub.Analytics;
 /// </summary>
 public interface IClientRequestHandler
 {
+    /// <summary>Every client's analysis items of the datatype in the window.</summary>
     IAsyncEnumerable<IAnalysisDatatypeItem> RunCustomAnalysisAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId,
         DateTimeOffset fromTime, DateTimeOffset toTime, CancellationToken ct);
 
+    /// <summary>Every client's analysis items of <paramref name="type"/> on the day.</summary>
     IAsyncEnumerable<IAnalysisDatatypeItem> RunDailyAnalysisAsync(Type type, ItemId itemId, DateOnly analysisDate, CancellationToken ct);
 
+    /// <summary>Every client's analysis items of <paramref name="type"/> in the week from <paramref name="firstDayOfWeek"/>.</summary>
     IAsyncEnumerable<IAnalysisDatatypeItem> RunWeeklyAnalysisAsync(Type type, ItemId itemId, DateOnly firstDayOfWeek, CancellationToken ct);
 
     /// <summary>The alerts made with the datatype's default parameters.</summary>
@@ -32,12 +35,15 @@ public interface IClientRequestHandler
     IAsyncEnumerable<IAlertDatatypeItem> RunCustomAlertAsync(Type type, ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime,
         IAlertParameters parameters, CancellationToken ct);
 
+    /// <summary>The alerts of the day made with the datatype's default parameters.</summary>
     IAsyncEnumerable<IAlertDatatypeItem> RunDefaultDailyAlertAsync(Type type, ItemId itemId, DateOnly alertDate, CancellationToken ct);
 
+    /// <summary>The alerts of the day made with the datatype's default parameters.</summary>
     /// <param name="dayStart">The local midnight that starts the day.</param>
     Task<IReadOnlyList<IAlertDatatypeItem>> RunDefaultDailyAlertAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId,
         DateTimeOffset dayStart, CancellationToken ct);
 
+    /// <summary>The alerts of the day made with <paramref name="parameters"/>.</summary>
     /// <param name="dayStart">The local midnight that starts the day.</param>
     Task<IReadOnlyList<IAlertDatatypeItem>> RunCustomDailyAlertAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId,
         DateTimeOffset dayStart, IAlertParameters parameters, CancellationToken ct);
@@ -96,17 +102,23 @@ public interface IClientRequestHandler
     IAsyncEnumerable<(IAlertDatatypeItem, string)> RetrieveDailyAlertDataAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId,
         DateTimeOffset day, CancellationToken ct);
 
+    /// <summary>The metadata of every registered analysis datatype.</summary>
     IAsyncEnumerable<IAnalysisDatatypeMetadata> GetAllRegisteredAnalysisMetadataAsync(CancellationToken ct);
 
+    /// <summary>The metadata of every registered alert datatype.</summary>
     IAsyncEnumerable<IAlertDatatypeMetadata> GetAllAlertDatatypeMetadataAsync(CancellationToken ct);
 
+    /// <summary>The metadata of the analysis datatype.</summary>
     /// <exception cref="KeyNotFoundException">Thrown if no analysis datatype with that id is registered.</exception>
     Task<IAnalysisDatatypeMetadata> GetAnalysisDatatypeMetadataAsync(DatatypeId datatypeId, CancellationToken ct);
 
+    /// <summary>The metadata of the alert datatype.</summary>
     /// <exception cref="KeyNotFoundException">Thrown if no alert datatype with that id is registered.</exception>
     Task<IAlertDatatypeMetadata> GetAlertDatatypeMetadataAsync(DatatypeId datatypeId, CancellationToken ct);
 
+    /// <summary>The metadata of the registered analysis datatypes of the commodity.</summary>
     IAsyncEnumerable<IAnalysisDatatypeMetadata> GetAnalysisMetadataByCommodityAsync(CommodityType commodityType, CancellationToken ct);
 
+    /// <summary>The metadata of the registered alert datatypes of the commodity.</summary>
     IAsyncEnumerable<IAlertDatatypeMetadata> GetAlertMetadataByCommodityAsync(CommodityType commodityType, CancellationToken ct);
 }
