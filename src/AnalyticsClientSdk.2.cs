@@ -447,13 +447,13 @@ namespace Torritix.TechHub.Client.Analytics
         }
 
         /// <summary>
-        /// The returned delegate captures ct when it is created, not when it is invoked. Cancelling
-        /// that token later also cancels the cancel request itself. ClientAppId is read when the
-        /// delegate runs.
+        /// The returned delegate takes no token from the call that created it, so a token that
+        /// call was given and that is cancelled later does not stop the cancel request.
+        /// ClientAppId is read when the delegate runs.
         /// </summary>
-        private CancelCustomAlertRequest CreateCancelRequestDelegate(DatatypeId datatypeId, ItemId itemId, CancellationToken ct)
+        private CancelCustomAlertRequest CreateCancelRequestDelegate(DatatypeId datatypeId, ItemId itemId)
         {
-            return async () => await RequestHandler.CancelCustomAlertRequestAsync(ClientAppId, datatypeId, itemId, ct).ConfigureAwait(false);
+            return async () => await RequestHandler.CancelCustomAlertRequestAsync(ClientAppId, datatypeId, itemId, CancellationToken.None).ConfigureAwait(false);
         }
     }
 }

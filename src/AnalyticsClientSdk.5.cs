@@ -64,10 +64,9 @@ public sealed partial class AnalyticsClientSdk : Sdk.BaseClientSdk.BaseClientSdk
 
         var (id, _) = this.GetIdAndParser(type);
 
-        // The alert day is turned into local midnight using the current machine offset, so the
-        // instant sent depends on the client's time zone; a date near a daylight-saving change
-        // uses today's offset, not that day's.
-        var alertDatatypes = await this.RequestHandler.RunCustomDailyAlertAsync(this.ClientAppId, id, itemId, alertDate.ToLocalMidnight(DateTimeOffset.Now.GetLocalUtcOffset()), parameter, ct);
+        // The alert day is turned into local midnight using the machine's offset on that day, so the
+        // instant sent depends on the client's time zone.
+        var alertDatatypes = await this.RequestHandler.RunCustomDailyAlertAsync(this.ClientAppId, id, itemId, alertDate.ToLocalMidnight(new DateTimeOffset(alertDate.ToDateTime(TimeOnly.MinValue)).GetLocalUtcOffset()), parameter, ct);
 
         // The whole alert result set is awaited before any item is yielded, unlike the analysis
         // path, so an empty result yields nothing and cancellation is only seen between buffered
@@ -89,7 +88,7 @@ public sealed partial class AnalyticsClientSdk : Sdk.BaseClientSdk.BaseClientSdk
 
         var (type, _) = this.GetIdAndParser<T>();
 
-        var alertDatatypes = await this.RequestHandler.RunCustomDailyAlertAsync(this.ClientAppId, type, itemId, alertDate.ToLocalMidnight(DateTimeOffset.Now.GetLocalUtcOffset()), parameter, ct);
+        var alertDatatypes = await this.RequestHandler.RunCustomDailyAlertAsync(this.ClientAppId, type, itemId, alertDate.ToLocalMidnight(new DateTimeOffset(alertDate.ToDateTime(TimeOnly.MinValue)).GetLocalUtcOffset()), parameter, ct);
 
         foreach (var item in alertDatatypes)
         {

@@ -89,7 +89,7 @@ public sealed partial class AnalyticsClientSdk
         var datatypeId = GetIdAndParser<T>().Item1;
 
         var alertDatatypeItems = await RequestHandler.RunDefaultDailyAlertAsync(ClientAppId, datatypeId, itemId,
-            alertDate.ToLocalMidnight(DateTimeOffset.Now.GetLocalUtcOffset()), ct);
+            alertDate.ToLocalMidnight(new DateTimeOffset(alertDate.ToDateTime(TimeOnly.MinValue)).GetLocalUtcOffset()), ct);
 
         foreach (var id in alertDatatypeItems)
         {

@@ -431,8 +431,8 @@ namespace Torritix.TechHub.Client.Analytics
                parameters, requestId, requestTime, duration);
 
             // The cancel delegate is keyed by datatype id and item id, not by the request id. It
-            // also captures the ct passed here, so it uses this call's token when invoked later.
-            return new CustomAlertRequest<TParam>(data, CreateCancelRequestDelegate(id, itemId, ct));
+            // does not capture the ct passed here, since it is invoked after this call has ended.
+            return new CustomAlertRequest<TParam>(data, CreateCancelRequestDelegate(id, itemId));
         }
 
         /// <summary>
@@ -484,8 +484,8 @@ namespace Torritix.TechHub.Client.Analytics
                 requestId, requestTime, duration);
 
             // This works like the generic overload. The cancel delegate is keyed by datatype and
-            // item and captures this call's token.
-            return new CustomAlertRequest(data, CreateCancelRequestDelegate(id, itemId, ct));
+            // item and does not capture this call's token.
+            return new CustomAlertRequest(data, CreateCancelRequestDelegate(id, itemId));
         }
 
         /// <summary>
@@ -520,7 +520,7 @@ namespace Torritix.TechHub.Client.Analytics
                 // datatype and item id, not by the individual request id.
                 yield return new CustomAlertRequest<TParam>(CustomAlertRequestData
                     .Create(ClientAppId, DatatypeId.Lookup<T>(), itemId, parms, id, time, duration),
-                    CreateCancelRequestDelegate(DatatypeId.Lookup<T>(), itemId, ct));
+                    CreateCancelRequestDelegate(DatatypeId.Lookup<T>(), itemId));
             }
 
             yield break;
@@ -554,7 +554,7 @@ namespace Torritix.TechHub.Client.Analytics
                 // same id.
                 yield return new CustomAlertRequest(CustomAlertRequestData
                     .Create(ClientAppId, DatatypeId.Lookup(datatypeType), itemId, parms, id, time, duration),
-                    CreateCancelRequestDelegate(DatatypeId.Lookup(datatypeType), itemId, ct));
+                    CreateCancelRequestDelegate(DatatypeId.Lookup(datatypeType), itemId));
             }
 
             yield break;
@@ -669,10 +669,9 @@ namespace Torritix.TechHub.Client.Analytics
             {
                 try
                 {
-                    // This uses the token captured at subscribe time, not one supplied when the
-                    // subscription is disposed. If that token has been cancelled since, the
-                    // exception is caught below and the result is false.
-                    await UnsubscribeFromAlertsAsync<T>(itemId, ct);
+                    // The subscribe-time token is not used: disposing comes after that call has
+                    // ended, and its token may have been cancelled since.
+                    await UnsubscribeFromAlertsAsync<T>(itemId, CancellationToken.None);
                     return true;
                 }
                 catch (Exception ex)
@@ -723,9 +722,9 @@ namespace Torritix.TechHub.Client.Analytics
             {
                 try
                 {
-                    // This has the same rules as the generic version. It uses the subscribe-time
-                    // token, and any failure becomes a logged warning and a false result.
-                    await UnsubscribeFromAlertsAsync(type, itemId, ct);
+                    // This has the same rules as the generic version. It does not use the
+                    // subscribe-time token, and any failure becomes a logged warning and a false result.
+                    await UnsubscribeFromAlertsAsync(type, itemId, CancellationToken.None);
                     return true;
                 }
                 catch (Exception ex)
@@ -777,7 +776,7 @@ namespace Torritix.TechHub.Client.Analytics
                 {
                     // Unsubscribing is by datatype and item only, so it does not distinguish
                     // custom from default alert subscriptions on the same pair.
-                    await UnsubscribeFromAlertsAsync<T>(itemId, ct);
+                    await UnsubscribeFromAlertsAsync<T>(itemId, CancellationToken.None);
                     return true;
                 }
                 catch (Exception ex)
@@ -825,7 +824,7 @@ namespace Torritix.TechHub.Client.Analytics
             {
                 try
                 {
-                    await UnsubscribeFromAlertsAsync(type, itemId, ct);
+                    await UnsubscribeFromAlertsAsync(type, itemId, CancellationToken.None);
                     return true;
                 }
                 catch (Exception ex)

@@ -90,7 +90,7 @@ public sealed class AnalyticsService : IClientRequestHandler
     private static (DateTimeOffset, DateTimeOffset) Days(DateOnly first, int count)
     {
         DateTimeOffset start = new(first.ToDateTime(TimeOnly.MinValue, DateTimeKind.Local));
-        return (start, start.AddDays(count));
+        return (start, new(first.AddDays(count).ToDateTime(TimeOnly.MinValue, DateTimeKind.Local)));
     }
 
     private static (DateTimeOffset, DateTimeOffset) DayOf(DateTimeOffset time) => Days(DateOnly.FromDateTime(time.LocalDateTime), 1);
@@ -161,12 +161,12 @@ public sealed class AnalyticsService : IClientRequestHandler
     /// <inheritdoc/>
     public Task<IReadOnlyList<IAlertDatatypeItem>> RunDefaultDailyAlertAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId,
         DateTimeOffset dayStart, CancellationToken ct)
-        => Task.FromResult(RunAlerts(datatypeId, itemId, (dayStart, dayStart.AddDays(1)), null));
+        => Task.FromResult(RunAlerts(datatypeId, itemId, (dayStart, Days(DateOnly.FromDateTime(dayStart.DateTime), 1).Item2), null));
 
     /// <inheritdoc/>
     public Task<IReadOnlyList<IAlertDatatypeItem>> RunCustomDailyAlertAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId,
         DateTimeOffset dayStart, IAlertParameters parameters, CancellationToken ct)
-        => Task.FromResult(RunAlerts(datatypeId, itemId, (dayStart, dayStart.AddDays(1)), parameters));
+        => Task.FromResult(RunAlerts(datatypeId, itemId, (dayStart, Days(DateOnly.FromDateTime(dayStart.DateTime), 1).Item2), parameters));
 
     /// <inheritdoc/>
     public Task<CustomAlertRequestId> RegisterCustomAlertRequestAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId,

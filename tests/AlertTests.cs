@@ -66,25 +66,29 @@ public class AlertTests
         Host host = new();
         IAnalyticsClientSdk sdk = host.Sdk;
         List<string> received = [];
+        // The token of the subscribing calls is cancelled before the subscriptions are disposed.
+        using CancellationTokenSource subscribing = new();
+        CancellationToken ct = subscribing.Token;
         Subscription[] subscriptions =
         [
             await sdk.SubscribeForDefaultAlertsAsync<ConsumptionAlert, ConsumptionAlertParameters>(Host.Meter, alert =>
             {
                 received.Add($"typed {alert.Value.KilowattHours}@{alert.Parameters.ThresholdKilowattHours}");
                 throw new InvalidOperationException("client fault");
-            }, default),
+            }, ct),
             await sdk.SubscribeForDefaultAlertsAsync(AlertType, Host.Meter,
-                alert => received.Add($"untyped {((ConsumptionAlert)alert.Value).KilowattHours}@{((ConsumptionAlertParameters)alert.Parameters).ThresholdKilowattHours}"), default),
+                alert => received.Add($"untyped {((ConsumptionAlert)alert.Value).KilowattHours}@{((ConsumptionAlertParameters)alert.Parameters).ThresholdKilowattHours}"), ct),
             await sdk.SubscribeForCustomAlertsAsync<ConsumptionAlert, ConsumptionAlertParameters>(Host.Meter,
-                alert => received.Add($"typed {alert.Value.KilowattHours}@{alert.Parameters.ThresholdKilowattHours}"), Custom, default),
+                alert => received.Add($"typed {alert.Value.KilowattHours}@{alert.Parameters.ThresholdKilowattHours}"), Custom, ct),
             await sdk.SubscribeForCustomAlertsAsync(AlertType, Host.Meter,
-                alert => received.Add($"untyped {((ConsumptionAlert)alert.Value).KilowattHours}@{((ConsumptionAlertParameters)alert.Parameters).ThresholdKilowattHours}"), Custom, default),
+                alert => received.Add($"untyped {((ConsumptionAlert)alert.Value).KilowattHours}@{((ConsumptionAlertParameters)alert.Parameters).ThresholdKilowattHours}"), Custom, ct),
         ];
 
         host.PublishAlert(Midnight, 11, Defaults);
         host.PublishAlert(Midnight, 21, Custom);
         host.PublishAlert(Midnight, 12, Defaults);
         host.PublishAlert(Midnight, 13, Defaults, item: Host.OtherMeter);
+        await subscribing.CancelAsync();
         foreach (Subscription subscription in subscriptions)
         {
             subscription.Dispose();
