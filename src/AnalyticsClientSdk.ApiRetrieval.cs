@@ -186,12 +186,12 @@ public sealed partial class AnalyticsClientSdk : BaseClientSdk<IClientRequestHan
         async IAsyncEnumerable<IAnalysisDatatypeItem> GetAnalysisAsync(
             [EnumeratorCancellation] CancellationToken ct)
         {
-            var alertResp = await this.ApiClient.GetAnalysis(itemId, id, fromTime, toTime, ct);
+            var analysisResp = await this.ApiClient.GetAnalysis(itemId, id, fromTime, toTime, ct);
 
             // A null response produces an empty sequence.
-            if (alertResp != null)
+            if (analysisResp != null)
             {
-                foreach (var analysis in alertResp.Analysis)
+                foreach (var analysis in analysisResp.Analysis)
                 {
                     yield return analysis;
                 }

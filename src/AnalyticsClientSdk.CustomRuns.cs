@@ -49,11 +49,11 @@ public sealed partial class AnalyticsClientSdk : Sdk.BaseClientSdk.BaseClientSdk
         // Results stream lazily: nothing reaches the caller until the handler yields, and
         // cancellation is checked before each item so a cancelled token stops enumeration even if
         // the handler keeps producing.
-        await foreach (var pluginInterface in analysisResults)
+        await foreach (var item in analysisResults)
         {
             ct.ThrowIfCancellationRequested();
 
-            yield return new StampedAnalysisDatatypeItem(pluginInterface, type);
+            yield return new StampedAnalysisDatatypeItem(item, type);
         }
     }
 
@@ -71,11 +71,11 @@ public sealed partial class AnalyticsClientSdk : Sdk.BaseClientSdk.BaseClientSdk
         // The whole alert result set is awaited before any item is yielded, unlike the analysis
         // path, so an empty result yields nothing and cancellation is only seen between buffered
         // items.
-        foreach (var pluginInterface in alertDatatypes)
+        foreach (var item in alertDatatypes)
         {
             ct.ThrowIfCancellationRequested();
 
-            yield return new StampedAlertDatatypeItem(pluginInterface, parameter, type);
+            yield return new StampedAlertDatatypeItem(item, parameter, type);
         }
     }
 
@@ -86,9 +86,9 @@ public sealed partial class AnalyticsClientSdk : Sdk.BaseClientSdk.BaseClientSdk
     {
         await this.EnsureReadinessAsync(ct);
 
-        var (type, _) = this.GetIdAndParser<T>();
+        var (id, _) = this.GetIdAndParser<T>();
 
-        var alertDatatypes = await this.RequestHandler.RunCustomDailyAlertAsync(this.ClientAppId, type, itemId, alertDate.ToLocalMidnight(new DateTimeOffset(alertDate.ToDateTime(TimeOnly.MinValue)).GetLocalUtcOffset()), parameter, ct);
+        var alertDatatypes = await this.RequestHandler.RunCustomDailyAlertAsync(this.ClientAppId, id, itemId, alertDate.ToLocalMidnight(new DateTimeOffset(alertDate.ToDateTime(TimeOnly.MinValue)).GetLocalUtcOffset()), parameter, ct);
 
         foreach (var item in alertDatatypes)
         {

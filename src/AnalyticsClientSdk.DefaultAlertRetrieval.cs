@@ -39,7 +39,7 @@ public sealed partial class AnalyticsClientSdk
         var alertDatatypeItems =
             await RequestHandler.RunDefaultAlertAsync(ClientAppId, datatypeId, itemId, fromTime, toTime, ct);
 
-        foreach (var id in alertDatatypeItems)
+        foreach (var item in alertDatatypeItems)
         {
             // The whole result set is fetched before yielding; this check lets a consumer stop
             // between items even though no more I/O follows.
@@ -48,7 +48,7 @@ public sealed partial class AnalyticsClientSdk
             // A fresh T is built per yielded item, so each result gets its own default parameters
             // object; the cast throws InvalidCastException if the type's defaults are not a
             // TParam.
-            yield return new StampedAlertDatatypeItem<T, TParam>(id, (TParam)new T().Metadata.DefaultAlertParameters);
+            yield return new StampedAlertDatatypeItem<T, TParam>(item, (TParam)new T().Metadata.DefaultAlertParameters);
         }
     }
 
@@ -69,11 +69,11 @@ public sealed partial class AnalyticsClientSdk
         var alertDatatypeItems =
             await RequestHandler.RunDefaultAlertAsync(ClientAppId, datatypeId, itemId, fromTime, toTime, ct);
 
-        foreach (var id in alertDatatypeItems)
+        foreach (var item in alertDatatypeItems)
         {
             ct.ThrowIfCancellationRequested();
 
-            yield return new StampedAlertDatatypeItem(id, defaultAlertParams, type);
+            yield return new StampedAlertDatatypeItem(item, defaultAlertParams, type);
         }
     }
 
@@ -91,11 +91,11 @@ public sealed partial class AnalyticsClientSdk
         var alertDatatypeItems = await RequestHandler.RunDefaultDailyAlertAsync(ClientAppId, datatypeId, itemId,
             alertDate.ToLocalMidnight(new DateTimeOffset(alertDate.ToDateTime(TimeOnly.MinValue)).GetLocalUtcOffset()), ct);
 
-        foreach (var id in alertDatatypeItems)
+        foreach (var item in alertDatatypeItems)
         {
             ct.ThrowIfCancellationRequested();
 
-            yield return new StampedAlertDatatypeItem<T, TParam>(id, (TParam)new T().Metadata.DefaultAlertParameters);
+            yield return new StampedAlertDatatypeItem<T, TParam>(item, (TParam)new T().Metadata.DefaultAlertParameters);
         }
     }
 

@@ -292,15 +292,15 @@ namespace Torritix.TechHub.Client.Analytics
             [EnumeratorCancellation] CancellationToken ct)
         {
             IAsyncEnumerable<TDatatype> retrievedDatatype = retrieve(ct);
-            await foreach (TDatatype? datatypes in retrievedDatatype)
+            await foreach (TDatatype? datatype in retrievedDatatype)
             {
-                if (datatypes is null)
+                if (datatype is null)
                 {
                     Log.Warning("Received a null datatype from request handler");
                     continue;
                 }
 
-                yield return converter(datatypes);
+                yield return converter(datatype);
             }
         }
 
@@ -349,11 +349,11 @@ namespace Torritix.TechHub.Client.Analytics
             private readonly IDtpLog _log;
             private readonly TParam _parameters;
 
-            public ActionObserver(Action<StampedAlertDatatypeItem<T, TParam>> callback, TParam p, IDtpLog log)
+            public ActionObserver(Action<StampedAlertDatatypeItem<T, TParam>> callback, TParam parameters, IDtpLog log)
             {
                 _callback   = callback;
                 _log        = log;
-                _parameters = p;
+                _parameters = parameters;
             }
 
             public void OnCompleted()
@@ -391,12 +391,12 @@ namespace Torritix.TechHub.Client.Analytics
             private readonly IDtpLog               _log;
             private readonly IAlertParameters?     _parameters;
 
-            public ActionObserver(Type type, Action<StampedAlertDatatypeItem> callback, IAlertParameters? p, IDtpLog log)
+            public ActionObserver(Type type, Action<StampedAlertDatatypeItem> callback, IAlertParameters? parameters, IDtpLog log)
             {
                 _alertType      = type;
                 _callback       = callback;
                 _log            = log;
-                _parameters     = p;
+                _parameters     = parameters;
             }
 
             public void OnCompleted()

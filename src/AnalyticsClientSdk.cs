@@ -409,8 +409,8 @@ namespace Torritix.TechHub.Client.Analytics
             (DatatypeId id, _) = GetIdAndParser<T>();
             // A throwaway T is built only to read its metadata. The check is exact type equality,
             // so a TParam derived from the expected parameter type is still rejected.
-            Type expectedT = new T().Metadata.AlertParametersType;
-            if (typeof(TParam) != expectedT)
+            Type expectedType = new T().Metadata.AlertParametersType;
+            if (typeof(TParam) != expectedType)
             {
                 // This is thrown after the readiness wait but before anything is sent to the
                 // backend, so a mismatched parameter type never registers a request.
@@ -463,15 +463,15 @@ namespace Torritix.TechHub.Client.Analytics
             // type without one throws from Activator before any backend call. A type whose
             // instance does not satisfy the metadata interface fails here instead of producing an
             // expected type.
-            Type? expectedT = (Activator.CreateInstance(datatypeType) as IMetadataProvider<IAlertDatatypeMetadata>)
+            Type? expectedType = (Activator.CreateInstance(datatypeType) as IMetadataProvider<IAlertDatatypeMetadata>)
                 !.Metadata.AlertParametersType;
-            Type actualT = parameters.GetType();
+            Type actualType = parameters.GetType();
             // This uses the runtime type of the parameters, so an instance of a subclass of the
             // expected type does not match. A null expected type never equals a real runtime type,
             // so that case also ends in the ArgumentException.
-            if (actualT != expectedT)
+            if (actualType != expectedType)
             {
-                throw new ArgumentException($"Cannot find parameters of type {actualT.Name} for alert type " +
+                throw new ArgumentException($"Cannot find parameters of type {actualType.Name} for alert type " +
                     $"{datatypeType.Name}");
             }
 
