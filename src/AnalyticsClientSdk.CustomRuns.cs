@@ -44,12 +44,10 @@ public sealed partial class AnalyticsClientSdk : Sdk.BaseClientSdk.BaseClientSdk
 
         this.Log.Trace($"{nameof(this.RunCustomAnalysisAsync)}: running analysis {id}.");
 
-        var analysisResults = this.RequestHandler.RunCustomAnalysisAsync(this.ClientAppId, id, itemId, fromTime, toTime, ct);
-
         // Results stream lazily: nothing reaches the caller until the handler yields, and
         // cancellation is checked before each item so a cancelled token stops enumeration even if
         // the handler keeps producing.
-        await foreach (var item in analysisResults)
+        await foreach (var item in this.RequestHandler.RunCustomAnalysisAsync(this.ClientAppId, id, itemId, fromTime, toTime, ct))
         {
             ct.ThrowIfCancellationRequested();
 

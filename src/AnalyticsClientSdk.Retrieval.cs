@@ -39,8 +39,7 @@ namespace Torritix.TechHub.Client.Analytics
             IDtpLog log = Log.CreateTagged("GetAllAlertMetadataAsync");
 
             // The sequence is pulled lazily. Each item is requested only as the caller advances.
-            IAsyncEnumerable<IAlertDatatypeMetadata> metadataAsync = RequestHandler.GetAllAlertDatatypeMetadataAsync(ct);
-            await foreach (IAlertDatatypeMetadata? metadata in metadataAsync)
+            await foreach (IAlertDatatypeMetadata? metadata in RequestHandler.GetAllAlertDatatypeMetadataAsync(ct))
             {
                 // Null entries from the handler are logged and skipped, so consumers never receive
                 // null metadata.
@@ -99,8 +98,7 @@ namespace Torritix.TechHub.Client.Analytics
             await EnsureReadinessAsync(ct).ConfigureAwait(false);
             IDtpLog log = Log.CreateTagged(nameof(GetAnalysisMetadataByCommodityAsync));
 
-            IAsyncEnumerable<IAnalysisDatatypeMetadata> metadataAsync = RequestHandler.GetAnalysisMetadataByCommodityAsync(commodityType, ct);
-            await foreach (IAnalysisDatatypeMetadata? metadata in metadataAsync)
+            await foreach (IAnalysisDatatypeMetadata? metadata in RequestHandler.GetAnalysisMetadataByCommodityAsync(commodityType, ct))
             {
                 if (metadata is null)
                 {
@@ -119,8 +117,7 @@ namespace Torritix.TechHub.Client.Analytics
             await EnsureReadinessAsync(ct).ConfigureAwait(false);
             IDtpLog log = Log.CreateTagged(nameof(GetAlertMetadataByCommodityAsync));
 
-            IAsyncEnumerable<IAlertDatatypeMetadata> metadataAsync = RequestHandler.GetAlertMetadataByCommodityAsync(commodityType, ct);
-            await foreach (IAlertDatatypeMetadata? metadata in metadataAsync)
+            await foreach (IAlertDatatypeMetadata? metadata in RequestHandler.GetAlertMetadataByCommodityAsync(commodityType, ct))
             {
                 if (metadata is null)
                 {
@@ -291,8 +288,7 @@ namespace Torritix.TechHub.Client.Analytics
             Func<TDatatype, TStamped> converter,
             [EnumeratorCancellation] CancellationToken ct)
         {
-            IAsyncEnumerable<TDatatype> retrievedDatatype = retrieve(ct);
-            await foreach (TDatatype? datatype in retrievedDatatype)
+            await foreach (TDatatype? datatype in retrieve(ct))
             {
                 if (datatype is null)
                 {
@@ -317,8 +313,7 @@ namespace Torritix.TechHub.Client.Analytics
         {
             // retrieve runs once, when enumeration starts, and gets the enumerator's token.
             // Anything it throws, or any cancellation, ends the sequence at that point.
-            IAsyncEnumerable<(TDatatype? data, TParam? param)> retrievedDatatype = retrieve(ct);
-            await foreach ((TDatatype? datatype, TParam? param) in retrievedDatatype)
+            await foreach ((TDatatype? datatype, TParam? param) in retrieve(ct))
             {
                 if (datatype is null)
                 {

@@ -50,7 +50,7 @@ public sealed partial class AnalyticsClientSdk :
       ct => RequestHandler.RetrieveClientAnalysisDataAsync(ClientAppId, id, itemId, fromTime, toTime, ct),
       data => new StampedAnalysisDatatypeItem(data, typeof(T)),
       ct
-    ).Cast<StampedAnalysisDatatypeItem>();
+    );
 
 
 
@@ -76,7 +76,7 @@ public sealed partial class AnalyticsClientSdk :
       ct => RequestHandler.RetrieveDailyClientAnalysisDataAsync(ClientAppId, id, itemId, analysisDate, ct),
       data => new StampedAnalysisDatatypeItem(data, typeof(T)),
       ct
-    ).Cast<StampedAnalysisDatatypeItem>();
+    );
 
 
 
@@ -106,7 +106,7 @@ public sealed partial class AnalyticsClientSdk :
       ct => RequestHandler.RetrieveAnalysisDataAsync(ClientAppId, id, itemId, fromTime, toTime, ct),
       data => new StampedAnalysisDatatypeItem(data, typeof(T)),
       ct
-    ).Cast<StampedAnalysisDatatypeItem>();
+    );
 
 
 
@@ -132,7 +132,7 @@ public sealed partial class AnalyticsClientSdk :
       ct => RequestHandler.RetrieveDailyAnalysisDataAsync(ClientAppId, id, itemId, analysisDate, ct),
       data => new StampedAnalysisDatatypeItem(data, typeof(T)),
       ct
-    ).Cast<StampedAnalysisDatatypeItem>();
+    );
 
 
   /// <summary>

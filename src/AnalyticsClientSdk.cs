@@ -654,10 +654,10 @@ namespace Torritix.TechHub.Client.Analytics
 
             (DatatypeId id, _) = GetIdAndParser<T>();
             Log.Trace($"{nameof(SubscribeForDefaultAlertsAsync)}: subscribing for alert {id}.");
-            // Metadata exposes the default parameters as a base type, so the cast goes through
-            // object to reach TParam. If the metadata's defaults are not a TParam this throws
-            // InvalidCastException before any subscription is made.
-            TParam defaultAlertParameters = (TParam)(object)new T().Metadata.DefaultAlertParameters;
+            // Metadata exposes the default parameters as IAlertParameters. If the metadata's
+            // defaults are not a TParam this cast throws InvalidCastException before any
+            // subscription is made.
+            TParam defaultAlertParameters = (TParam)new T().Metadata.DefaultAlertParameters;
             // The observer is given the default parameters so every callback item is stamped with
             // them. The backend itself is asked only for default alerts on this datatype and item.
             await RequestHandler.SubscribeForDefaultAlertsAsync(ClientAppId, id, itemId,

@@ -182,23 +182,21 @@ public record StampedAlertDatatypeItem : StampedDatatypeItem
             PluginVersion = this.PluginVersion,
             CollectionDetails = this.CollectionDetails.Select(kvp =>
             {
-                Type t = kvp.Key;
                 // Each key Type is instantiated just to read its metadata. So it must have a
                 // public parameterless constructor and implement
                 // IMetadataProvider<IDatatypeMetadata>, or this throws. Select defers the call, so
                 // such failures appear when the sequence is enumerated, and again on each
                 // enumeration.
-                IDatatypeMetadata metadata = ((IMetadataProvider<IDatatypeMetadata>)Activator.CreateInstance(t)!).Metadata;
+                IDatatypeMetadata metadata = ((IMetadataProvider<IDatatypeMetadata>)Activator.CreateInstance(kvp.Key)!).Metadata;
 
                 return (metadata.DatatypeId, kvp.Value);
             }),
             AnalysisDetails = this.AnalysisDetails.Select(kvp =>
             {
-                Type t = kvp.Key;
                 // Same rule as for CollectionDetails: each key type is created once per entry, on
                 // enumeration, and must provide datatype metadata through a parameterless
                 // constructor.
-                IDatatypeMetadata metadata = ((IMetadataProvider<IDatatypeMetadata>)Activator.CreateInstance(t)!).Metadata;
+                IDatatypeMetadata metadata = ((IMetadataProvider<IDatatypeMetadata>)Activator.CreateInstance(kvp.Key)!).Metadata;
 
                 return (metadata.DatatypeId, kvp.Value);
             }),
