@@ -21,7 +21,7 @@ namespace Torritix.TechHub.Client.Analytics
     /// SDK for working with analytic processing.
     /// This class is a wrapper for the analytic database IClientRequestHandler interface.
     /// </summary>
-    [DtpPlugin(Id, "DTP Analytic Client SDK", "DTP Analytics Software Development Kit")]
+    [DtpPlugin(Id, Name, Description)]
     [DtpPublisher]
     [PluginRequires(Id = "{e42712de-b325-4513-961f-46d454d00e43}", Version = "2.2.1.7452", AllowDynamicResolving = true)]
     [DependencyKnownTypes(typeof(IClientRequestHandler))]

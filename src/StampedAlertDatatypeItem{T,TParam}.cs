@@ -66,7 +66,7 @@ public record StampedAlertDatatypeItem<T, TParam>(
         ToTime = ToTime
     };
 
-    /// <heirdoc />
+    /// <inheritdoc />
     public override string ToString()
     {
         var sb = new StringBuilder();
@@ -83,7 +83,7 @@ public record StampedAlertDatatypeItem<T, TParam>(
         return sb.ToString();
     }
 
-    /// <heirdoc />
+    /// <inheritdoc />
     protected override bool PrintMembers(StringBuilder builder)
     {
         // The base returns true when it wrote members. The comma is added only then, so the output

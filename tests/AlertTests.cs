@@ -5,7 +5,7 @@ using Torritix.TechHub.Sdk.BaseClientSdk;
 
 namespace Torritix.TechHub.Client.Analytics.Tests;
 
-/// <summary>Jobs 4, 6, 7 and 9: running, subscribing to, parameterizing and retrieving alerts.</summary>
+/// <summary>Running, subscribing to, parameterizing and retrieving alerts.</summary>
 public class AlertTests
 {
     private static readonly DateTimeOffset Midnight = Host.Midnight;

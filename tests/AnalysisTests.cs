@@ -3,7 +3,7 @@ using Torritix.TechHub.Sdk.BaseClientSdk;
 
 namespace Torritix.TechHub.Client.Analytics.Tests;
 
-/// <summary>Jobs 3, 5 and 8: running, subscribing to and retrieving analysis.</summary>
+/// <summary>Running, subscribing to and retrieving analysis.</summary>
 public class AnalysisTests
 {
     private static readonly DateTimeOffset Midnight = Host.Midnight;

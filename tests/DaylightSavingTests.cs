@@ -22,7 +22,7 @@ public sealed class LocalTimeZone : IDisposable
 }
 
 /// <summary>
-/// Jobs 3 and 4 in New York, whose offset from UTC changes with daylight saving time: a day runs from
+/// Daily and weekly runs in New York, whose offset from UTC changes with daylight saving time: a day runs from
 /// its own local midnight to the next, and a week from the first day's to the eighth's.
 /// </summary>
 [Collection(nameof(LocalTimeZone))]

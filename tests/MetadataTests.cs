@@ -7,7 +7,7 @@ using Torritix.TechHub.Sdk.Common.Identifiers;
 
 namespace Torritix.TechHub.Client.Analytics.Tests;
 
-/// <summary>Job 2: the registered datatypes' metadata, filtered as asked.</summary>
+/// <summary>The registered datatypes' metadata, filtered as asked.</summary>
 public class MetadataTests
 {
     private static readonly DatatypeId AnalysisId = DatatypeId.Lookup<ConsumptionAnalysis>();

@@ -3,7 +3,7 @@ using Torritix.TechHub.Datatypes.Analysis;
 
 namespace Torritix.TechHub.Client.Analytics.Tests;
 
-/// <summary>Job 1: the host creates the plug-in with its agent and hands it on as IAnalyticsClientSdk.</summary>
+/// <summary>The host creates the plug-in with its agent and hands it on as IAnalyticsClientSdk.</summary>
 public class StartTests
 {
     [Fact]

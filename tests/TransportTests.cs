@@ -7,7 +7,7 @@ using Torritix.TechHub.Datatypes.Assertions;
 
 namespace Torritix.TechHub.Client.Analytics.Tests;
 
-/// <summary>Job 10: stamped items back to the service's transport form, and stamped again.</summary>
+/// <summary>Stamped items back to the service's transport form, and stamped again.</summary>
 public class TransportTests
 {
     private static readonly DateTimeOffset Midnight = Host.Midnight;
