@@ -36,7 +36,7 @@ namespace Torritix.TechHub.Client.Analytics
             // Readiness is checked on the first MoveNextAsync, before any request is sent. A
             // failure here surfaces during enumeration, not when the method is called.
             await EnsureReadinessAsync(ct).ConfigureAwait(false);
-            IDtpLog log = Log.CreateTagged("GetAllAlertMetadataAsync");
+            IDtpLog log = Log.CreateTagged(nameof(GetAllAlertMetadataAsync));
 
             // The sequence is pulled lazily. Each item is requested only as the caller advances.
             await foreach (IAlertDatatypeMetadata? metadata in RequestHandler.GetAllAlertDatatypeMetadataAsync(ct))

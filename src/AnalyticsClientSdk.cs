@@ -609,20 +609,20 @@ namespace Torritix.TechHub.Client.Analytics
         }
 
         /// <summary>
-        /// Converts the given string into an instance of <paramref name="datatypeType"/>.
+        /// Converts the given string into an instance of <paramref name="parametersType"/>.
         /// This is useful when delegating runtime data types to the analytic client and you only
         /// have a server item received from a query.  This allows you to generically turn strings
         /// into the necessary data type.
         /// </summary>
-        /// <param name="datatypeType">The type to deserialize into.</param>
-        /// <param name="paramString">A string that is valid for <paramref name="datatypeType"/>.</param>
+        /// <param name="parametersType">The type to deserialize into.</param>
+        /// <param name="paramString">A string that is valid for <paramref name="parametersType"/>.</param>
         /// <returns>The deserialized alert parameters.</returns>
-        private IAlertParameters? ConvertStringToParams(Type datatypeType, string paramString)
+        private IAlertParameters? ConvertStringToParams(Type parametersType, string paramString)
         {
             // The non-generic DeserializeObject returns object. The cast throws
-            // InvalidCastException if datatypeType does not implement IAlertParameters, and it
+            // InvalidCastException if parametersType does not implement IAlertParameters, and it
             // yields null for the JSON literal null.
-            return (IAlertParameters?)JsonConvert.DeserializeObject(paramString, datatypeType);
+            return (IAlertParameters?)JsonConvert.DeserializeObject(paramString, parametersType);
         }
         #endregion
 
